@@ -35,7 +35,7 @@ namespace AETilesWebpart
                 {
                     //need to get the webpart manager to save the webpart in case they are using a trial copy
                     bool isWebpart = false;
-                    WebPartManager m = WebPartManager.GetCurrentWebPartManager(this.Page);
+                    WebPartManager m = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(this.Page);
                     isWebpart = (m != null);
                     //set the initial installation date
                     InstallDate = System.DateTime.Now;

@@ -87,6 +87,63 @@ namespace AETilesWebpart
 
         private int totalNbrTiles;
 
+        private static int TilesInstanceCounter = 0;
+        private string lit = "";
+        private string lic = "";
+        private string licenseInfo = "";
+        private string dmp = "";
+        private string featurePath = "";
+        private string imagePath = "/_layouts/images/AETilesWebpart/";
+        private string imgPath = "/_layouts/images/";
+        private string layoutPath = "/_layouts/";
+        private string layoutsPath = "";
+        private string bodyColumn = "Content";
+        private string instanceID = "";
+        private string myConnField = "";
+        private string session = "";
+        private string referrer = "";
+        private string clickUrl = "";
+        private string commentsUrl = "";
+        private string newItemURL = "";
+        private string tilesListUrl = "";
+        private string likeList = "";
+        private string likeWeb = "";
+        private string defaultBgColor = "#0072c6";
+        private string defaultTransColor = "";
+        private string dotColor = "red";
+        private int editBottomOffset = 3;
+        private int tileGap;
+        private int wpTileWidth;
+        private int wpTileHeight;
+        private string wpTileCSS = "";
+        private string wpFooter = "";
+        private string cssStyle = "";
+        private string fontFamily = "";
+        private string iconPrefix = "";
+        private string faIconSize = "48";
+        private string maIconSize = "48";
+        private string msIconSize = "48";
+        private string gmIconSize = "48";
+        private bool materialSymbols = false;
+        private int kpiFontSize = 48;
+        private string sectionBackground = "";
+        private string backDropArea = "";
+        private string overlayColor = "";
+        private string tipBgColor = "";
+        private string allDayText = "All Day";
+        private string readMore = "Read more";
+        private string mediaWidth = "";
+        private string thumbnailSize = "";
+        private string googleMapKey = "";
+        private bool xslt = false;
+        private bool vanillaSlider = false;
+        private int sliderSpeed = 5000;
+        private string sliderNavigation = "false";
+        private string sliderAutoplay = "true";
+        private string sliderStatus = "false";
+        private uint pdfPopW = 800;
+        private uint pdfPopH = 600;
+
         // LIC V2 signed - public key to validate the signature
 
         private const string LicV2PubX = "2s3o0I/vD4i8S0cBJRR3r5oBU71XZV7mYbF4OOcBSAU=";
@@ -100,6 +157,17 @@ namespace AETilesWebpart
         private bool hideIframe;
         private bool hideHeader;
 
+        protected int _TileWidth = 150;
+        protected int _TileHeight = 150;
+        protected int _TileGap = 5;
+        protected string _TileHeader = "";
+        protected string _TileCSS = "";
+        protected string _TilePalette = "";
+        protected bool _EditTiles = true;
+        protected string _PageBackdrop = "";
+        protected bool _QuickLaunch = true;
+        protected string _Options = "";
+        protected string _LicenseKey = "";
         protected int _MaxColumns;
         protected bool _MyTiles;
 
