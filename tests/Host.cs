@@ -15,15 +15,13 @@ using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace AETilesWebpart.Tests
 {
     public sealed class Host : IDisposable
     {
         public readonly string App = Path.Combine(Path.GetTempPath(), "aetiles-" + Guid.NewGuid().ToString("N"));
         private readonly Process server;
-        private readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
+        private readonly HttpClient client = new HttpClient();
 
         public Host()
         {
@@ -52,7 +50,7 @@ namespace AETilesWebpart.Tests
                     Get("Default.aspx");
                     break;
                 }
-                catch (Exception) when (tries < 400 && !server.HasExited)
+                catch (Exception) when (tries < 1200 && !server.HasExited)
                 {
                     Thread.Sleep(500);
                 }

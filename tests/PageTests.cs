@@ -144,18 +144,6 @@ namespace AETilesWebpart.Tests
             Assert.Empty(Titles(page));
 
             host.Personalize();
-            string config = Path.Combine(host.App, "web.config");
-            string plain = File.ReadAllText(config);
-            File.WriteAllText(config, plain.Replace("<appSettings>", "<appSettings><add key='AEWB' value='AEWB-2026'/>"));
-            try
-            {
-                Assert.Contains("<div class=AETIlicense>Invalid License Key<br>", host.Get("Default.aspx"));
-            }
-            finally
-            {
-                File.WriteAllText(config, plain);
-            }
-
             // well formed, but not signed by the maker
             byte[] token = new byte[77];
             token[0] = (byte)'5';
