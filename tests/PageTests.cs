@@ -52,6 +52,11 @@ namespace AETilesWebpart.Tests
             Assert.Contains("width:310px;height:150px;background:#ff8800;", page);
             Assert.Contains("background:red;;'><div class=AETIcontent><b>Lost</b><br>The specified tile ID could not be found.", page);
             Assert.Contains("<b>Unnamed</b><br>Please enter the numeric tile ID into the 'Content' setting.", page);
+            Assert.Equal(new[] { "Second" }, Titles(host.Get("Default.aspx?tileID=1")));
+            Assert.Equal(new[] { "Elsewhere" }, Titles(host.Get("Default.aspx?instance=g_other")));
+            host.Personalize("MyTiles", "True");
+            Assert.Empty(Titles(host.Get("Default.aspx", "reader")));
+            Assert.Equal(new[] { "First", "Second", "First" }, Titles(host.Get("Default.aspx", "admin")));
         }
 
         [Fact]
