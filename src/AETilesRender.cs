@@ -60,6 +60,7 @@ namespace AETilesWebpart
                 url = url.Substring(host.Length);
             }
 
+            string titleDiv = "<div class=AETItitle>" + HttpUtility.HtmlEncode(title) + "</div>";
             string content = "";
             string click = "";
             hSpacer = type == "Section";
@@ -68,7 +69,7 @@ namespace AETilesWebpart
                 try
                 {
                     SPList tileList = web.Lists[message];
-                    content = "<div class=AETItitle>" + HttpUtility.HtmlEncode(title) + "</div>";
+                    content = titleDiv;
                     if (type == "List")
                     {
                         content = "<div style='font-size:" + kpiFontSize + "px'>" + tileList.ItemCount + "</div>" + content;
@@ -93,8 +94,7 @@ namespace AETilesWebpart
                     }
                     else
                     {
-                        hasDialog = true;
-                        click = "SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.JavaScriptStringEncode(web.Url + "/" + tileList.Forms[PAGETYPE.PAGE_NEWFORM].Url) + "',title:'" + HttpUtility.JavaScriptStringEncode(title) + "'})";
+                        click = DialogCall(web.Url + "/" + tileList.Forms[PAGETYPE.PAGE_NEWFORM].Url, title);
                     }
                 }
                 catch (Exception listErr)
@@ -115,7 +115,7 @@ namespace AETilesWebpart
                     break;
                 case "Icon":
                     string icon = string.IsNullOrEmpty(iconPrefix) ? "fa fa-" + message : iconPrefix + message;
-                    content = "<i class='" + HttpUtility.HtmlAttributeEncode(icon) + "' style='font-size:" + faIconSize + "px'></i><div class=AETItitle>" + HttpUtility.HtmlEncode(title) + "</div>";
+                    content = "<i class='" + HttpUtility.HtmlAttributeEncode(icon) + "' style='font-size:" + faIconSize + "px'></i>" + titleDiv;
                     break;
                 case "Image":
                     string src = message == "" ? url : message;
@@ -131,14 +131,14 @@ namespace AETilesWebpart
                         + "<script>setInterval(function(){document.getElementById('" + clockID + "').innerHTML=new Date().toLocaleTimeString([],{hour:'2-digit',minute:'2-digit'})},1000)</script>";
                     break;
                 case "KPI":
-                    content = "<div style='font-size:" + kpiFontSize + "px'>" + message + "</div><div class=AETItitle>" + HttpUtility.HtmlEncode(title) + "</div>";
+                    content = "<div style='font-size:" + kpiFontSize + "px'>" + message + "</div>" + titleDiv;
                     break;
                 case "Section":
                     content = "<div class=AETIsection>" + HttpUtility.HtmlEncode(title) + "</div>";
                     dims = "width:100%;clear:both;";
                     break;
                 default:
-                    content = "<div class=AETItitle>" + HttpUtility.HtmlEncode(title) + "</div>" + message;
+                    content = titleDiv + message;
                     break;
             }
 
@@ -153,7 +153,7 @@ namespace AETilesWebpart
             {
                 back = sectionBackground == "" ? "" : "background:" + sectionBackground + ";";
             }
-            else if (bgcolor.Contains(".") || bgcolor.Contains("/"))
+            else if (IsImageUrl(bgcolor))
             {
                 back = "background:url(\"" + bgcolor + "\") center/cover;";
             }
@@ -180,8 +180,7 @@ namespace AETilesWebpart
                         click = "window.open('" + HttpUtility.JavaScriptStringEncode(go) + "')";
                         break;
                     case "Dialog":
-                        hasDialog = true;
-                        click = "SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.JavaScriptStringEncode(go) + "',title:'" + HttpUtility.JavaScriptStringEncode(title) + "'})";
+                        click = DialogCall(go, title);
                         break;
                     case "Embedded":
                         content = "<iframe src='" + HttpUtility.HtmlAttributeEncode(url) + "' style='width:100%;height:100%;border:0'></iframe>";
@@ -200,6 +199,19 @@ namespace AETilesWebpart
                 + "><div class=AETIcontent>" + content;
         }
 
+        // a background that holds "." or "/" is an image url, else a colour
+        private static bool IsImageUrl(string background)
+        {
+            return background.Contains(".") || background.Contains("/");
+        }
+
+        // opens the url in SharePoint's modal dialog
+        private string DialogCall(string url, string title)
+        {
+            hasDialog = true;
+            return "SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.JavaScriptStringEncode(url) + "',title:'" + HttpUtility.JavaScriptStringEncode(title) + "'})";
+        }
+
         protected override void Render(HtmlTextWriter writer)
         {
             if (isDisabled || hideWebpart)
@@ -212,7 +224,7 @@ namespace AETilesWebpart
             string design = "";
             if (!string.IsNullOrEmpty(_PageBackdrop))
             {
-                design += "body{background:" + (_PageBackdrop.Contains(".") || _PageBackdrop.Contains("/") ? "url(\"" + _PageBackdrop + "\") center/cover fixed" : _PageBackdrop) + "}";
+                design += "body{background:" + (IsImageUrl(_PageBackdrop) ? "url(\"" + _PageBackdrop + "\") center/cover fixed" : _PageBackdrop) + "}";
             }
             if (!_QuickLaunch || _QuickLaunchHide)
             {
@@ -228,7 +240,8 @@ namespace AETilesWebpart
             }
 
             // this instance's style
-            string box = "#AETI" + ID;
+            string containerID = "AETI" + ID;
+            string box = "#" + containerID;
             string style = "";
             if (fontFamily != "")
             {
@@ -256,7 +269,7 @@ namespace AETilesWebpart
                 html += "<style>" + style + "</style>";
             }
 
-            html += "<div id='AETI" + ID + "' class=AETIcontainer>" + lit + "<div style='clear:both'></div></div>";
+            html += "<div id='" + containerID + "' class=AETIcontainer>" + lit + "<div style='clear:both'></div></div>";
 
             if (editTiles && isListAuthor && !tilesListNotFound && tilesListUrl != "")
             {

@@ -312,7 +312,9 @@ namespace Microsoft.SharePoint
             XElement where = q.Element("Where");
             if (where != null)
             {
-                items = items.Where(i => Matches(i, where.Elements().First()));
+                SPUser user = Web.CurrentUser;
+                string userId = user == null ? null : user.ID.ToString(CultureInfo.InvariantCulture);
+                items = items.Where(i => Matches(i, where.Elements().First(), userId));
             }
             XElement order = q.Element("OrderBy");
             if (order != null)
@@ -324,7 +326,7 @@ namespace Microsoft.SharePoint
                     items = ((bool?)by.Attribute("Ascending") ?? true) ? items.OrderBy(key) : items.OrderByDescending(key);
                 }
             }
-            return new SPListItemCollection(this, items.ToList());
+            return new SPListItemCollection(this, items);
         }
 
         // a value in the query's FieldRef internal name: "_x0020_" is a space; ID and Author are the item's own
@@ -352,11 +354,12 @@ namespace Microsoft.SharePoint
             return Tuple.Create(2, 0.0, value);
         }
 
-        private bool Matches(XElement item, XElement condition)
+        // userId: the current user's id, for <UserID/>
+        private static bool Matches(XElement item, XElement condition, string userId)
         {
             if (condition.Name == "And")
             {
-                return condition.Elements().All(c => Matches(item, c));
+                return condition.Elements().All(c => Matches(item, c, userId));
             }
             if (condition.Name != "Eq")
             {
@@ -364,7 +367,7 @@ namespace Microsoft.SharePoint
             }
             string actual = RawValue(item, (string)condition.Element("FieldRef").Attribute("Name"));
             XElement value = condition.Element("Value");
-            string expected = value.Element("UserID") != null ? (Web.CurrentUser == null ? null : Web.CurrentUser.ID.ToString(CultureInfo.InvariantCulture)) : value.Value;
+            string expected = value.Element("UserID") != null ? userId : value.Value;
             if (actual == null || expected == null)
             {
                 return false;

@@ -76,7 +76,11 @@ namespace System.Web.UI.WebControls.WebParts
             foreach (WebPart part in parts)
             {
                 XElement entry = Entry(data, part);
-                foreach (PropertyInfo property in entry == null ? Enumerable.Empty<PropertyInfo>() : Personalizable(part))
+                if (entry == null)
+                {
+                    continue;
+                }
+                foreach (PropertyInfo property in Personalizable(part))
                 {
                     XElement value = entry.Elements("property").FirstOrDefault(v => (string)v.Attribute("name") == property.Name);
                     if (value != null)
