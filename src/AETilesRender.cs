@@ -282,7 +282,7 @@ namespace AETilesWebpart
                         break;
                     }
                 }
-                html += "<div class=AETIedit><a href=\"javascript:__doPostBack('AddTile" + HttpUtility.JavaScriptStringEncode(addTileClick) + "','AddNewTile')\">add tile</a> | <a href='" + HttpUtility.HtmlAttributeEncode(tilesListUrl) + "'>edit tiles</a></div>";
+                html += "<div class=AETIedit><a href=\"javascript:__doPostBack('AddTile" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(addTileClick).Replace("%", "%25")) + "','AddNewTile')\">add tile</a> | <a href='" + HttpUtility.HtmlAttributeEncode(tilesListUrl) + "'>edit tiles</a></div>";
             }
             if (!string.IsNullOrEmpty(lic))
             {

@@ -452,7 +452,7 @@ namespace AETilesWebpart
                     referrer = "&Source=" + fullUri.Replace("&", "%26");
                     if (isSubTile)
                     {
-                        referrer = "&Source=" + this.Page.Request.QueryString["src"];
+                        referrer = "&Source=" + HttpUtility.UrlEncode(this.Page.Request.QueryString["src"]);
                     }
                     else if(!isSPFx)
                     {

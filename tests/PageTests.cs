@@ -94,6 +94,10 @@ namespace AETilesWebpart.Tests
             Assert.Contains("href=\"javascript:__doPostBack('AddTileg_aetiles','AddNewTile')\">add tile</a>", page);
             Assert.Contains("href='/Lists/AETiles/EditView.aspx?FilterField1=Instance&amp;FilterValue1=g_aetiles'>edit tiles</a>", page);
             Assert.Contains("window.__doPostBack", page);
+            Assert.Contains("EditForm.aspx?ID=1&Source=%2fHome.aspx%3fview%3d1%26page%3d2', title:'Edit Tile'",
+                host.Get("Default.aspx?subtile=1&src=" + Uri.EscapeDataString("/Home.aspx?view=1&page=2"), "admin"));
+            Assert.Contains("href=\"javascript:__doPostBack('AddTileQ1 \\&quot;Sales\\&quot; 100%25','AddNewTile')\">add tile</a>",
+                host.Get("Default.aspx?instance=" + Uri.EscapeDataString("Q1 \"Sales\" 100%"), "admin"));
             foreach (string other in new[] { host.Get("Default.aspx", "reader"), host.Get("Default.aspx?edit=no", "admin") })
             {
                 Assert.Equal(new[] { "Tile" }, Titles(other));
