@@ -472,11 +472,11 @@ namespace AETilesWebpart
             }
 
             // script for tooltips
-            string swfScript = imagePath + "wz_tooltip.js";
-            if (!Page.ClientScript.IsClientScriptBlockRegistered(swfScript))
+            string tooltipScript = imagePath + "wz_tooltip.js";
+            if (!Page.ClientScript.IsClientScriptBlockRegistered(tooltipScript))
             {
-                string strScriptInclude = string.Format("<script language='javascript' src='{0}'></script>", swfScript);
-                Page.ClientScript.RegisterClientScriptBlock(this.GetType(), swfScript, strScriptInclude);
+                string strScriptInclude = string.Format("<script language='javascript' src='{0}'></script>", tooltipScript);
+                Page.ClientScript.RegisterClientScriptBlock(this.GetType(), tooltipScript, strScriptInclude);
             }
 
             if (trace) dmp += "<li>Session=" + session;

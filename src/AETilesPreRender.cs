@@ -204,7 +204,7 @@ namespace AETilesWebpart
                 return;
             }
 
-            string lic2 = "AETiles";
+            string tilesListName = "AETiles";
             try
             {
                 SPSite site = null;
@@ -222,18 +222,18 @@ namespace AETilesWebpart
                     SPList myList = null;
                     try
                     {
-                        myList = myWeb.Lists[lic2];
+                        myList = myWeb.Lists[tilesListName];
                     }
                     catch
                     {
                         if(trace) { dmp = dmp + "<li>AETiles List not present: " + myWeb.Url; }
-                        lit += "<br>creating list " + lic2;
+                        lit += "<br>creating list " + tilesListName;
                         SPListCollection myCollection = myWeb.Lists;
                         myWeb.AllowUnsafeUpdates = true;
                         System.Guid newGuid;
-                        newGuid = myCollection.Add(lic2, "AE Tiles Master List", SPListTemplateType.GenericList);
+                        newGuid = myCollection.Add(tilesListName, "AE Tiles Master List", SPListTemplateType.GenericList);
                         myWeb.Update();
-                        SPList newList = myWeb.Lists[lic2];
+                        SPList newList = myWeb.Lists[tilesListName];
                         newList.ContentTypesEnabled = false;
                         newList.Fields.Add("Description", SPFieldType.Text, false);
                         newList.Fields.Add("Tile Type", SPFieldType.Choice, true);
@@ -278,18 +278,18 @@ namespace AETilesWebpart
                         newList.Fields.Add("URL", SPFieldType.URL, false);
                         newList.Fields.Add("Visibility", SPFieldType.User, false);
                         newList.Fields.Add("Size", SPFieldType.Choice, true);
-                        SPFieldChoice callToAction = (SPFieldChoice)newList.Fields["Size"];
-                        callToAction.Choices.Add("Square");
-                        callToAction.Choices.Add("Wide");
-                        callToAction.Choices.Add("Big");
-                        callToAction.Choices.Add("3x2");
-                        callToAction.Choices.Add("Tiny");
-                        callToAction.Choices.Add("Round");
-                        callToAction.Choices.Add("Fullwidth");
-                        callToAction.DefaultValue = "Square";
-                        callToAction.EditFormat = SPChoiceFormatType.Dropdown;
-                        callToAction.FillInChoice = true;
-                        callToAction.Update();
+                        SPFieldChoice sizeChoice = (SPFieldChoice)newList.Fields["Size"];
+                        sizeChoice.Choices.Add("Square");
+                        sizeChoice.Choices.Add("Wide");
+                        sizeChoice.Choices.Add("Big");
+                        sizeChoice.Choices.Add("3x2");
+                        sizeChoice.Choices.Add("Tiny");
+                        sizeChoice.Choices.Add("Round");
+                        sizeChoice.Choices.Add("Fullwidth");
+                        sizeChoice.DefaultValue = "Square";
+                        sizeChoice.EditFormat = SPChoiceFormatType.Dropdown;
+                        sizeChoice.FillInChoice = true;
+                        sizeChoice.Update();
                         newList.Fields.Add("Target", SPFieldType.Choice, false);
                         SPFieldChoice tgt = (SPFieldChoice)newList.Fields["Target"];
                         tgt.Choices.Add("In Place");
@@ -507,9 +507,9 @@ namespace AETilesWebpart
                                             item2 = myList.GetItemById(iid2);
                                             type = item2["Tile Type"].ToString();
                                         }
-                                        catch (Exception malErr)
+                                        catch (Exception cloneErr)
                                         {
-                                            if (trace) { dmp += "<br>Clone Tile error: " + malErr.Message + "<br>" + malErr.StackTrace; }
+                                            if (trace) { dmp += "<br>Clone Tile error: " + cloneErr.Message + "<br>" + cloneErr.StackTrace; }
                                             type = "Error";
                                             tileErr = "The specified tile ID could not be found.";
                                         }
@@ -602,17 +602,17 @@ namespace AETilesWebpart
 
                                                     if(trace) { dmp += "..is domain group:"; }
                                                     bool isMoreData = false;
-                                                    foreach (SPPrincipalInfo nexVal in SPUtility.GetPrincipalsInGroup(myWeb, val.User.LoginName, 999, out isMoreData))
+                                                    foreach (SPPrincipalInfo member in SPUtility.GetPrincipalsInGroup(myWeb, val.User.LoginName, 999, out isMoreData))
                                                     {
-                                                        if (nexVal.PrincipalType == SPPrincipalType.SecurityGroup)
+                                                        if (member.PrincipalType == SPPrincipalType.SecurityGroup)
                                                         {
                                                             try
                                                             {
-                                                                if(trace) { dmp += "<br>- " + nexVal.DisplayName + "; " + nexVal.LoginName + " ..resolving AD group"; }
-                                                                foreach (SPPrincipalInfo nexVal2 in SPUtility.GetPrincipalsInGroup(myWeb, nexVal.LoginName, 999, out isMoreData))
+                                                                if(trace) { dmp += "<br>- " + member.DisplayName + "; " + member.LoginName + " ..resolving AD group"; }
+                                                                foreach (SPPrincipalInfo nestedMember in SPUtility.GetPrincipalsInGroup(myWeb, member.LoginName, 999, out isMoreData))
                                                                 {
-                                                                    string nu = nexVal2.LoginName;
-                                                                    if(trace) { dmp += "<br>&nbsp;&nbsp;- " + nexVal2.DisplayName + "; " + nu; }
+                                                                    string nu = nestedMember.LoginName;
+                                                                    if(trace) { dmp += "<br>&nbsp;&nbsp;- " + nestedMember.DisplayName + "; " + nu; }
                                                                     if (nu.StartsWith("i:"))
                                                                     {
                                                                         nu = nu.Substring(2);
@@ -636,8 +636,8 @@ namespace AETilesWebpart
                                                                 continue;
                                                             }
                                                         }
-                                                        string nad = nexVal.LoginName;
-                                                        if(trace) { dmp += "<br>- " + nexVal.DisplayName + "; " + nad; }
+                                                        string nad = member.LoginName;
+                                                        if(trace) { dmp += "<br>- " + member.DisplayName + "; " + nad; }
                                                         if (nad.StartsWith("i:"))
                                                         {
                                                             nad = nad.Substring(2);
@@ -837,13 +837,13 @@ namespace AETilesWebpart
                 catch (Exception merr)
                 {
                     tilesListNotFound = true;
-                    lit = "<br>'Tiles' List Error:<b> " + lic2 + "</b><br>" + merr.Message;
+                    lit = "<br>'Tiles' List Error:<b> " + tilesListName + "</b><br>" + merr.Message;
                     dmp += "<li>" + merr.StackTrace;
                 }
             }
             catch (Exception oErr)
             {
-                lit = "<br>Tiles List not found:" + lic2;
+                lit = "<br>Tiles List not found:" + tilesListName;
                 dmp += "<li>List not found:" + oErr.Message;
             }
         }
