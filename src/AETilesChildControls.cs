@@ -157,7 +157,6 @@ namespace AETilesWebpart
                             sliderStatus = "true";
                         break;
                     case "https":
-                        bool https = val == "1";
                         break;
                     case "css":
                         cssStyle = val;
@@ -275,7 +274,7 @@ namespace AETilesWebpart
 
             SPVersion = SPFarm.Local.BuildVersion.Major;
             SPBuild = SPFarm.Local.BuildVersion.Build;
-            if (trace) dmp += "<li>Version=1.0.193<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
+            if (trace) dmp += "<li>Version=" + version + "<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
 
             if (SPVersion >= 15)
             {

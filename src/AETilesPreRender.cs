@@ -230,8 +230,7 @@ namespace AETilesWebpart
                         lit += "<br>creating list " + tilesListName;
                         SPListCollection myCollection = myWeb.Lists;
                         myWeb.AllowUnsafeUpdates = true;
-                        System.Guid newGuid;
-                        newGuid = myCollection.Add(tilesListName, "AE Tiles Master List", SPListTemplateType.GenericList);
+                        myCollection.Add(tilesListName, "AE Tiles Master List", SPListTemplateType.GenericList);
                         myWeb.Update();
                         SPList newList = myWeb.Lists[tilesListName];
                         newList.ContentTypesEnabled = false;
@@ -433,7 +432,6 @@ namespace AETilesWebpart
                     string visCol = "Visibility";
                     bool isVis = myList.Fields.ContainsField(visCol);
                     bool bodyExists = myList.Fields.ContainsField(bodyColumn);
-                    bool urlExists = myList.Fields.ContainsField("URL");
                     bool bgExists = myList.Fields.ContainsField("Background");
                     bool sizeField = myList.Fields.ContainsField("Size");
                     bool targetField = myList.Fields.ContainsField("Target");
